@@ -89,6 +89,7 @@ internal sealed class LocalServer : IDisposable
                     html = html.Replace("</head>", "<script src=\"/overlay/brand.js\"></script><link rel=\"stylesheet\" href=\"/overlay/record.css\"></head>", StringComparison.Ordinal);
                     html = html.Replace("</body>", "<script src=\"/overlay/i18n.js\"></script><script src=\"/overlay/icons.js\"></script><script src=\"/overlay/record.js\"></script></body>", StringComparison.Ordinal);
                 }
+                html = html.Replace("</body>", "<script src=\"/welcome.js\"></script></body>", StringComparison.Ordinal);
                 SendText(ctx, InjectAppearance(html), "text/html; charset=utf-8");
                 return;
             }
