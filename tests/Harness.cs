@@ -37,18 +37,36 @@ public abstract class Harness
                 writer.WriteSample((float)(0.5 * Math.Sin(2 * Math.PI * hz * (c + 1) * i / rate)));
     }
 
+    // One UI thread for the whole run, as in the program: every window lives on it.
+    private static readonly Control Ui = StartUi();
+
+    private static Control StartUi()
+    {
+        Control? pump = null;
+        var ready = new ManualResetEventSlim();
+        var ui = new Thread(() =>
+        {
+            pump = new Control();
+            _ = pump.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        ready.Wait();
+        return pump!;
+    }
+
     private protected static MainWindow Open()
     {
         MainWindow? window = null;
         var shown = new ManualResetEventSlim();
-        var ui = new Thread(() =>
+        Ui.Invoke(new Action(() =>
         {
             window = new MainWindow();
             window.Shown += (_, _) => shown.Set();
-            Application.Run(window);
-        }) { IsBackground = true };
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
+            window.Show();
+        }));
         Assert.True(shown.Wait(20000), "The window did not show.");
         Until(() => window!.Web.CoreWebView2?.DocumentTitle is { Length: > 0 });
         return window!;

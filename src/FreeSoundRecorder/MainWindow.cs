@@ -1,9 +1,12 @@
 /*
  * The one main window: hosts the editor page, served by LocalServer, in a WebView2 control, and
- * owns the recorder. Closing it disposes the recorder, the device watch and the server.
+ * owns the recorder. The page's web messages {id, cmd, ...} are Recorder calls, answered with
+ * {id, ok, result} or {id, ok: false, error}; a device change posts {event: "devices", result}
+ * unasked. Closing the window disposes the recorder, the device watch and the server.
  */
 using System.Drawing;
 using System.Globalization;
+using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -46,6 +49,49 @@ internal sealed class MainWindow : Form
     {
         _environment = await CoreWebView2Environment.CreateAsync(userDataFolder: Path.Combine(BrandSettings.Current.DataDirectory, "WebView2"));
         await Web.EnsureCoreWebView2Async(_environment);
+        Web.CoreWebView2.WebMessageReceived += OnWebMessage;
+        _watch = new DeviceWatch(() => Post(new JsonObject { ["event"] = "devices", ["result"] = _recorder.ListDevices() }));
         Web.CoreWebView2.Navigate(_server.Origin + "/");
     }
+
+    private void OnWebMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
+    {
+        JsonObject? message;
+        try { message = JsonNode.Parse(e.WebMessageAsJson) as JsonObject; }
+        catch (System.Text.Json.JsonException) { return; }
+        if (message == null) return;
+        var id = message["id"]?.DeepClone();
+        // Off the UI thread, because Stop can wait seconds for the devices.
+        _ = Task.Run(() =>
+        {
+            JsonObject reply;
+            try
+            {
+                var result = Call(message);
+                reply = new JsonObject { ["id"] = id, ["ok"] = true, ["result"] = result };
+            }
+            catch (Exception ex) { reply = new JsonObject { ["id"] = id, ["ok"] = false, ["error"] = ex.Message }; }
+            Post(reply);
+        });
+    }
+
+    private JsonNode Call(JsonObject message)
+    {
+        switch ((string?)message["cmd"])
+        {
+            case "devices": return _recorder.ListDevices();
+            case "start": return _recorder.Start(message["devices"] as JsonArray ?? new JsonArray(), (bool?)message["warmup"] ?? false, (bool?)message["listen"] ?? false);
+            case "commit": return _recorder.Commit();
+            case "pause": _recorder.Pause(); return _recorder.Status();
+            case "gain": return _recorder.SetGain((string?)message["device"] ?? "", (double?)message["gain"] ?? 1);
+            case "listen": return _recorder.SetListen((bool?)message["on"] ?? false);
+            case "status": return _recorder.Status();
+            case "stop": return _recorder.Stop(_server.Register);
+            case "cancel": return _recorder.Cancel();
+            default: throw new InvalidOperationException("Unknown command.");
+        }
+    }
+
+    private void Post(JsonObject message) =>
+        BeginInvoke(new Action(() => Web.CoreWebView2.PostWebMessageAsJson(message.ToJsonString())));
 }
