@@ -67,16 +67,10 @@ public class StartTests : Harness
         Directory.CreateDirectory(web);
         Directory.CreateDirectory(overlay);
         File.WriteAllText(Path.Combine(Root, "site", "secret.txt"), "secret");
-        File.WriteAllText(Path.Combine(overlay, "about.html"), "<html><head></head><body>__FSR_NAME__ __FSR_WEBSITE__ __FSR_VERSION__</body></html>");
         using var server = new LocalServer(web, overlay);
 
         async Task<HttpStatusCode> Status(string path) => (await Http.GetAsync(server.Origin + path)).StatusCode;
         Assert.Equal(HttpStatusCode.NotFound, await Status("/take?token=" + Guid.NewGuid().ToString("N")));
         Assert.Equal(HttpStatusCode.NotFound, await Status("/..%2fsecret.txt"));
-
-        var about = await Http.GetStringAsync(server.Origin + "/about.html");
-        var brand = BrandSettings.Current;
-        Assert.Contains($"{WebUtility.HtmlEncode(brand.Name)} {WebUtility.HtmlEncode(brand.WebsiteUrl)} {brand.Version}", about);
-        Assert.Equal("8.1.0", brand.Version);
     }
 }

@@ -2,7 +2,9 @@
  * The one main window: hosts the editor page, served by LocalServer, in a WebView2 control, and
  * owns the recorder. The page's web messages {id, cmd, ...} are Recorder calls, answered with
  * {id, ok, result} or {id, ok: false, error}; a device change posts {event: "devices", result}
- * unasked. Closing the window disposes the recorder, the device watch and the server.
+ * unasked. {cmd: "theme", theme} switches the theme of this window and its popups, which host the
+ * pages that the editor opens with window.open. Closing the window disposes the recorder, the
+ * device watch and the server.
  */
 using System.Drawing;
 using System.Globalization;
@@ -50,6 +52,7 @@ internal sealed class MainWindow : Form
         _environment = await CoreWebView2Environment.CreateAsync(userDataFolder: Path.Combine(BrandSettings.Current.DataDirectory, "WebView2"));
         await Web.EnsureCoreWebView2Async(_environment);
         Web.CoreWebView2.WebMessageReceived += OnWebMessage;
+        Web.CoreWebView2.NewWindowRequested += OnNewWindow;
         _watch = new DeviceWatch(() => Post(new JsonObject { ["event"] = "devices", ["result"] = _recorder.ListDevices() }));
         Web.CoreWebView2.Navigate(_server.Origin + "/");
     }
@@ -60,6 +63,13 @@ internal sealed class MainWindow : Form
         try { message = JsonNode.Parse(e.WebMessageAsJson) as JsonObject; }
         catch (System.Text.Json.JsonException) { return; }
         if (message == null) return;
+        if ((string?)message["cmd"] == "theme")
+        {
+            AppearanceSettings.SetTheme((string?)message["theme"] ?? "");
+            WindowAppearance.Apply(this, Web);
+            foreach (var popup in Application.OpenForms.OfType<AppPopup>().ToList()) WindowAppearance.Apply(popup, popup.Web);
+            return;
+        }
         var id = message["id"]?.DeepClone();
         // Off the UI thread, because Stop can wait seconds for the devices.
         _ = Task.Run(() =>
@@ -73,6 +83,19 @@ internal sealed class MainWindow : Form
             catch (Exception ex) { reply = new JsonObject { ["id"] = id, ["ok"] = false, ["error"] = ex.Message }; }
             Post(reply);
         });
+    }
+
+    private async void OnNewWindow(object? sender, CoreWebView2NewWindowRequestedEventArgs e)
+    {
+        e.Handled = true;
+        var features = e.WindowFeatures;
+        var popup = new AppPopup(
+            features.HasSize ? (int)features.Width : 800, features.HasSize ? (int)features.Height : 600,
+            features.HasPosition ? (int)features.Left : -1, features.HasPosition ? (int)features.Top : -1);
+        popup.Show(this);
+        await popup.InitAsync(_environment!);
+        popup.Web.CoreWebView2.WebMessageReceived += OnWebMessage;
+        popup.Web.CoreWebView2.Navigate(e.Uri);
     }
 
     private JsonNode Call(JsonObject message)

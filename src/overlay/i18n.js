@@ -1,4 +1,4 @@
-/* The record panel's strings, in the OS language that the host sets in window.__FSR_OS_LANG,
+/* The overlay's strings, in the OS language that the host sets in window.__FSR_OS_LANG,
    falling back to English. */
 (function (w) {
 	var strings = {
@@ -8,7 +8,7 @@
 			record: 'Record', start: 'Start', pause: 'Pause', resume: 'Resume', stop: 'Stop', cancel: 'Cancel',
 			idle: 'Ready', arming: 'Warming up', recording: 'Recording', paused: 'Paused', stopping: 'Stopping',
 			listenBlocked: 'Headphones are off while the default output is being recorded.',
-			noInputs: 'No inputs found.', noHost: 'The recorder is not available.', takes: 'Takes'
+			noInputs: 'No inputs found.', noHost: 'The recorder is not available.', takes: 'Takes', about: 'About'
 		},
 		de: {
 			title: 'Aufnahme', inputs: 'Eingänge', microphone: 'Mikrofon', output: 'Ausgabe (Loopback)',
@@ -16,7 +16,7 @@
 			record: 'Aufnehmen', start: 'Starten', pause: 'Pause', resume: 'Fortsetzen', stop: 'Stopp', cancel: 'Abbrechen',
 			idle: 'Bereit', arming: 'Vorlauf', recording: 'Aufnahme läuft', paused: 'Angehalten', stopping: 'Wird beendet',
 			listenBlocked: 'Kopfhörer sind aus, solange die Standardausgabe aufgenommen wird.',
-			noInputs: 'Keine Eingänge gefunden.', noHost: 'Der Rekorder ist nicht verfügbar.', takes: 'Aufnahmen'
+			noInputs: 'Keine Eingänge gefunden.', noHost: 'Der Rekorder ist nicht verfügbar.', takes: 'Aufnahmen', about: 'Über'
 		}
 	};
 	var lang = String(w.__FSR_OS_LANG || 'en').toLowerCase().slice(0, 2);
