@@ -17,12 +17,10 @@ public class StartTests : Harness
             var page = await Http.GetStringAsync(window.Web.CoreWebView2.Source);
             foreach (var tag in new[] { "/overlay/brand.js", "/overlay/record.css", "/overlay/i18n.js", "/overlay/icons.js", "/overlay/record.js", "/overlay/theme.css", "/overlay/theme.js", "/welcome.js" })
                 Assert.Contains($"\"{tag}\"", page);
-            Assert.Contains("window.__FSR_BRAND=" + JsonSerializerName(brand), page);
+            Assert.Contains("window.__FSR_BRAND={\"name\":" + JsonValue.Create(brand.Name).ToJsonString(), page);
         }
         finally { Close(window); }
     }
-
-    private static string JsonSerializerName(BrandSettings brand) => "{\"name\":" + JsonValue.Create(brand.Name).ToJsonString();
 
     [Fact]
     public void BadBrandValuesFallBackOneByOne()
