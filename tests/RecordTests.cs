@@ -92,7 +92,7 @@ public class RecordTests : Harness
         var window = OpenWindow();
         try
         {
-            var takes = Path.Combine(Root, "data", "FreeSoundRecorder", "takes");
+            var takes = Directory.GetDirectories(Path.Combine(Root, "data"), "takes", SearchOption.AllDirectories).Single();
             var before = Directory.GetDirectories(takes).Length;
             Ask(window, "start", new JsonObject { ["devices"] = Lanes("capture/Mic A") });
             Thread.Sleep(200);
