@@ -178,7 +178,7 @@ public class RecordTests : Harness
         Assert.False((bool)recorder.Start(Lanes("capture/Mic B"), false, true)["listenBlocked"]!);
         Thread.Sleep(500);
         recorder.Cancel();
-        var played = Played().Except(Directory.GetFiles(Devices, "none")).OrderBy(File.GetLastWriteTimeUtc).Last();
+        var played = Played().OrderBy(File.GetLastWriteTimeUtc).Last();
         Assert.Equal(before + 1, Played().Length);
         Assert.True(Read(File.OpenRead(played)).Samples.Max() > 0.1f);
     }

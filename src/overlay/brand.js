@@ -7,7 +7,7 @@
 		var about = d.createElement('a');
 		about.id = 'fsr-about';
 		about.href = '/about.html';
-		about.textContent = (w.FSR_I18N ? w.FSR_I18N.t('about') : 'About') + ' ' + (brand.name || '');
+		about.textContent = w.FSR_I18N.t('about') + ' ' + (brand.name || '');
 		about.onclick = function (e) {
 			e.preventDefault();
 			w.open('/about.html', 'fsr-about', 'width=460,height=320');

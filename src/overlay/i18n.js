@@ -3,7 +3,7 @@
 (function (w) {
 	var strings = {
 		en: {
-			title: 'Record', inputs: 'Inputs', microphone: 'Microphone', output: 'Output (loopback)',
+			title: 'Record', microphone: 'Microphone', output: 'Output (loopback)',
 			default: 'default', gain: 'Gain', warmup: 'Warm-up', headphones: 'Headphones',
 			record: 'Record', start: 'Start', pause: 'Pause', resume: 'Resume', stop: 'Stop', cancel: 'Cancel',
 			idle: 'Ready', arming: 'Warming up', recording: 'Recording', paused: 'Paused', stopping: 'Stopping',
@@ -11,7 +11,7 @@
 			noInputs: 'No inputs found.', noHost: 'The recorder is not available.', takes: 'Takes', about: 'About'
 		},
 		de: {
-			title: 'Aufnahme', inputs: 'Eingänge', microphone: 'Mikrofon', output: 'Ausgabe (Loopback)',
+			title: 'Aufnahme', microphone: 'Mikrofon', output: 'Ausgabe (Loopback)',
 			default: 'Standard', gain: 'Verstärkung', warmup: 'Vorlauf', headphones: 'Kopfhörer',
 			record: 'Aufnehmen', start: 'Starten', pause: 'Pause', resume: 'Fortsetzen', stop: 'Stopp', cancel: 'Abbrechen',
 			idle: 'Bereit', arming: 'Vorlauf', recording: 'Aufnahme läuft', paused: 'Angehalten', stopping: 'Wird beendet',
@@ -21,8 +21,5 @@
 	};
 	var lang = String(w.__FSR_OS_LANG || 'en').toLowerCase().slice(0, 2);
 	var table = strings[lang] || strings.en;
-	w.FSR_I18N = {
-		lang: strings[lang] ? lang : 'en',
-		t: function (key) { return table[key] || strings.en[key] || key; }
-	};
+	w.FSR_I18N = { t: function (key) { return table[key] || strings.en[key] || key; } };
 })(window);

@@ -22,9 +22,7 @@
 	}
 
 	function button(name, action) {
-		var b = el('button', { type: 'button', className: 'fsr-' + name + '-button', onclick: action });
-		b.dataset.name = name;
-		return b;
+		return el('button', { type: 'button', className: 'fsr-' + name + '-button', onclick: action });
 	}
 
 	var inputs = el('ul');
@@ -48,13 +46,13 @@
 		el('div', { className: 'fsr-note', textContent: t('takes') }), takes
 	]);
 
-	function label(b, name) { b.innerHTML = icons[name] + ' ' + t(name); }
+	function label(b, name, icon) { b.innerHTML = icons[icon || name] + ' ' + t(name); }
 
 	function show(next) {
 		state = next.state;
 		status.textContent = t(state);
 		var busy = state !== 'idle';
-		label(record, state === 'arming' ? 'start' : 'record');
+		label(record, state === 'arming' ? 'start' : 'record', 'record');
 		label(pause, state === 'paused' ? 'resume' : 'pause');
 		label(stop, 'stop');
 		label(cancel, 'cancel');
