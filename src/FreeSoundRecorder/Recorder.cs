@@ -56,6 +56,7 @@ sealed class Recorder : IDisposable
     private int _epoch;             // bumped by Start and Cancel so a stale Start stands down
     private string? _playbackId;    // the default output device, cached once a second
     private long _playbackTick;
+    private DateTime _pausedUtc;    // when the current pause began
     private string? _listenError;
 
     public Recorder()
@@ -291,6 +292,18 @@ sealed class Recorder : IDisposable
             }
             // Pause toggles, so calling it twice resumes the take.
             _paused = _paused == 0 ? 1 : 0;
+            if (_paused == 1)
+            {
+                _pausedUtc = DateTime.UtcNow;
+            }
+            else
+            {
+                // The clock's base moves on by the paused span, so elapsed leaves the pause out.
+                foreach (var s in _slots)
+                {
+                    s.StartedUtc += DateTime.UtcNow - _pausedUtc;
+                }
+            }
         }
     }
 
