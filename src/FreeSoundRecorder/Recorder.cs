@@ -502,42 +502,53 @@ sealed class Recorder : IDisposable
 
         kind = string.Equals(kind, "loopback", StringComparison.OrdinalIgnoreCase) ? "loopback" : "capture";
 
-        // Shared mode. Odd rates are fine: nothing is resampled and nothing is
-        // mixed, so no device ever inherits another device's rate.
-        WasapiCapture cap = kind == "loopback" ? new WasapiLoopbackCapture(device) : new WasapiCapture(device);
-        cap.ShareMode = AudioClientShareMode.Shared;
-        var fmt = cap.WaveFormat;
-
-        // Each take gets its own folder, so TryDelete can remove the folder whole.
-        var dir = Path.Combine(_dir, Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        var path = Path.Combine(dir, "take.wav");
-        // The file keeps at most two channels. For example, a 6-channel device is written as
-        // stereo and a mono one stays mono.
-        var channels = Math.Min(2, Math.Max(1, fmt.Channels));
-        // Every file is 32-bit float at the device's own rate, whatever the device delivers.
-        // ToFloat and the clipping loop produce that format.
-        var writer = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(fmt.SampleRate, channels));
-
-        var slot = new Slot
+        WasapiCapture? cap = null;
+        var path = "";
+        try
         {
-            Device = device,
-            DeviceId = device.ID,
-            Capture = cap,
-            Writer = writer,
-            Path = path,
-            Kind = kind,
-            Name = device.FriendlyName,
-            SampleRate = Math.Max(1, fmt.SampleRate),
-            Channels = channels,
-            StartedUtc = DateTime.UtcNow,
-        };
+            // Shared mode. Odd rates are fine: nothing is resampled and nothing is
+            // mixed, so no device ever inherits another device's rate.
+            cap = kind == "loopback" ? new WasapiLoopbackCapture(device) : new WasapiCapture(device);
+            cap.ShareMode = AudioClientShareMode.Shared;
+            var fmt = cap.WaveFormat;
 
-        // Stopped starts signalled; reset it so waiting for the stop really waits.
-        slot.Stopped.Reset();
-        cap.DataAvailable += (_, e) => OnData(slot, e);
-        cap.RecordingStopped += (_, _) => slot.Stopped.Set();
-        return slot;
+            // Each take gets its own folder, so TryDelete can remove the folder whole.
+            var dir = Path.Combine(_dir, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            path = Path.Combine(dir, "take.wav");
+            // The file keeps at most two channels. For example, a 6-channel device is written as
+            // stereo and a mono one stays mono.
+            var channels = Math.Min(2, Math.Max(1, fmt.Channels));
+            // Every file is 32-bit float at the device's own rate, whatever the device delivers.
+            // ToFloat and the clipping loop produce that format.
+            var writer = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(fmt.SampleRate, channels));
+
+            var slot = new Slot
+            {
+                Device = device,
+                DeviceId = device.ID,
+                Capture = cap,
+                Writer = writer,
+                Path = path,
+                Kind = kind,
+                Name = device.FriendlyName,
+                SampleRate = Math.Max(1, fmt.SampleRate),
+                Channels = channels,
+                StartedUtc = DateTime.UtcNow,
+            };
+
+            // Stopped starts signalled; reset it so waiting for the stop really waits.
+            slot.Stopped.Reset();
+            cap.DataAvailable += (_, e) => OnData(slot, e);
+            cap.RecordingStopped += (_, _) => slot.Stopped.Set();
+            return slot;
+        }
+        catch
+        {
+            // A device that fails to open leaves no handle, capture or take folder behind.
+            Close(new Slot { Device = device, Capture = cap, Path = path }, cancel: true);
+            throw;
+        }
     }
 
     /// <summary>
