@@ -73,7 +73,7 @@ internal sealed class AppPopup : Form
         Controls.Add(Web);
     }
 
-    public async System.Threading.Tasks.Task InitAsync(CoreWebView2Environment environment)
+    public async Task InitAsync(CoreWebView2Environment environment)
     {
         await Web.EnsureCoreWebView2Async(environment);
         // BeginInvoke queues Close on the UI thread instead of closing inside the WebView2 event

@@ -61,7 +61,7 @@ sealed class Recorder : IDisposable
 
     public Recorder()
     {
-        _dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FreeSoundRecorder", "takes");
+        _dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FreeSoundRecorder", "takes");
         Directory.CreateDirectory(_dir);
     }
 
@@ -808,14 +808,14 @@ sealed class Recorder : IDisposable
     // the taps play there and would end up in that take.
     private bool MonitorBlockedLocked()
     {
-        var port = _playbackId;
-        if (string.IsNullOrEmpty(port))
+        var playbackId = _playbackId;
+        if (string.IsNullOrEmpty(playbackId))
         {
             return false;
         }
         foreach (var s in _slots)
         {
-            if (s.Kind == "loopback" && string.Equals(s.DeviceId, port, StringComparison.OrdinalIgnoreCase))
+            if (s.Kind == "loopback" && string.Equals(s.DeviceId, playbackId, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
